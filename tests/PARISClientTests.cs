@@ -137,6 +137,15 @@ namespace PARISClient.Tests
         }
 
         [Fact]
+        public void AStaleDeleteAnswersItsErrorAndTheServerGoesOn()
+        {
+            Item saved = Save("stale");
+            _client.SaveObject2(saved);
+            Assert.Contains("updated or deleted", _client.DeleteObject(saved));
+            Assert.Equal("stale", _client.GetObjectById<Item>(saved.Id).Name);
+        }
+
+        [Fact]
         public void CheckObjectVersionsAnswersChangedAndNewRowsOnly()
         {
             Item[] items = { Save("a"), Save("b"), Save("c") };
