@@ -262,6 +262,8 @@ namespace PARISClient
 
             Byte[] bytesMessageSize = new Byte[size];
             Byte[] bytesReceivedSize = new Byte[recSize];
+            Decoder decoder = Encoding.UTF8.GetDecoder();
+            Char[] chars = new Char[Encoding.UTF8.GetMaxCharCount(bytesReceived.Length)];
 
 
 
@@ -305,7 +307,9 @@ namespace PARISClient
 
                         do
                         {
-                            recv = clientSocket.Receive(bytesReceived, bytesReceived.Length, 0);
+                            int start = packetLengthToProcess == 0 ? received : 0;
+                            recv = clientSocket.Receive(bytesReceived, start, bytesReceived.Length - start, 0);
+                            if (recv == 0) return "ERROR";
                             received += recv;
                             if (received >= size)
                             {
@@ -316,12 +320,12 @@ namespace PARISClient
 
                                     Byte[] tempBytes = new Byte[bytesReceived.Length - size];
                                     System.Buffer.BlockCopy(bytesReceived, size, tempBytes, 0, bytesReceived.Length - size);
-                                    receivedMessage.Append(Encoding.UTF8.GetString(tempBytes, 0, recv - size));
+                                    receivedMessage.Append(chars, 0, decoder.GetChars(tempBytes, 0, received - size, chars, 0));
 
                                 }
                                 else
                                 {
-                                    receivedMessage.Append(Encoding.UTF8.GetString(bytesReceived, 0, recv));
+                                    receivedMessage.Append(chars, 0, decoder.GetChars(bytesReceived, 0, recv, chars, 0));
                                 }
                             }
 
@@ -394,6 +398,7 @@ namespace PARISClient
                         do
                         {
                             received += recv = clientSocket.Receive(bytesReceived, bytesReceived.Length, 0);
+                            if (recv == 0) return null;
                             System.Buffer.BlockCopy(bytesReceived, 0, receivedMessage == null ? buffer : receivedMessage, received - recv, recv);
 
                             if ((received >= size) && (packetLengthToProcess == 0))

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading.Tasks;
 using NHibernate.Criterion;
 using PARISMessage.Model;
 using Xunit;
@@ -167,7 +168,7 @@ namespace PARISClient.Tests
         [Fact]
         public void SendDataAndSendDataBinaryCarryFramesLongerThanOneReceive()
         {
-            String text = new String('x', 5000);
+            String text = new String('\u20ac', 5000);
             PARISMessage.PARISMessage message = new PARISMessage.PARISMessage { Command = "ECHO", ParameterString = text };
             Assert.Equal(text, PARISMessage.Utility.DeserializeObject<PARISMessage.PARISMessage>(_client.SendData(PARISMessage.Utility.SerializeObject(message))).ReturnValue);
             Assert.Equal(text, PARISMessage.Utility.DeserializeObjectFromBinary<PARISMessage.PARISMessage>(_client.SendDataBinary(PARISMessage.Utility.SerializeObjectBinary(message))).ReturnValue);
@@ -195,6 +196,28 @@ namespace PARISClient.Tests
             PARISClient client = new PARISClient(new IPEndPoint(IPAddress.Loopback, ServerFixture.FreePort()), 1000);
             Assert.Null(client.GetTable<Item>());
             Assert.Equal("ERROR", client.SendData("x"));
+        }
+
+        [Fact]
+        public void AServerClosingBeforeTheWholeAnswerGivesNullAndError()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            Task.Run(() =>
+            {
+                while (true)
+                {
+                    using (Socket socket = listener.AcceptSocket())
+                    {
+                        socket.Receive(new byte[1024]);
+                        socket.Send(BitConverter.GetBytes(100));
+                    }
+                }
+            });
+            PARISClient client = new PARISClient((IPEndPoint)listener.LocalEndpoint, 10000);
+            Assert.True(Task.Run(() => Assert.Equal("ERROR", client.SendData("x"))).Wait(5000));
+            Assert.True(Task.Run(() => Assert.Null(client.SendDataBinary(new byte[1]))).Wait(5000));
+            listener.Stop();
         }
     }
 }
