@@ -193,7 +193,7 @@ namespace PARISClient
             return PARISMessage.Utility.DeserializeObjectFromBinary<T>(incoming.ReturnValueBinary);
         }
 
-        public List<IEntityBase> CheckObjectVersions<T>(Dictionary<object, string> listToCheck,  QueryOver critetia ) where T:IEntityBase
+        public List<IEntityBase> CheckObjectVersions<T>(Dictionary<object, string> listToCheck,  QueryOver criteria ) where T:IEntityBase
         {
 
             PARISMessage.PARISMessage messageToSend = new PARISMessage.PARISMessage()
@@ -204,7 +204,7 @@ namespace PARISClient
                 RequestSingleElementType = typeof(T).AssemblyQualifiedName,
                 IsBinary = true,
                 ParameterBinary = PARISMessage.Utility.SerializeObjectBinary(listToCheck),
-                SerialzedNHQuery = PARISMessage.Utility.SerializeObjectBinary(critetia)
+                SerialzedNHQuery = PARISMessage.Utility.SerializeObjectBinary(criteria)
             };
 
             if (UseEncryption) messageToSend.EncryptMe();
