@@ -255,13 +255,11 @@ namespace PARISClient
         {
 
             int size = 4;
-            int recSize = 4;
             int packetLengthToProcess = 0;
 
             Byte[] bytesReceived = new Byte[1024];
 
             Byte[] bytesMessageSize = new Byte[size];
-            Byte[] bytesReceivedSize = new Byte[recSize];
             Decoder decoder = Encoding.UTF8.GetDecoder();
             Char[] chars = new Char[Encoding.UTF8.GetMaxCharCount(bytesReceived.Length)];
 
@@ -315,12 +313,9 @@ namespace PARISClient
                             {
                                 if (packetLengthToProcess == 0)
                                 {
-                                    System.Buffer.BlockCopy(bytesReceived, 0, bytesReceivedSize, 0, size);
-                                    packetLengthToProcess = BitConverter.ToInt32(bytesReceivedSize, 0);
+                                    packetLengthToProcess = BitConverter.ToInt32(bytesReceived, 0);
 
-                                    Byte[] tempBytes = new Byte[bytesReceived.Length - size];
-                                    System.Buffer.BlockCopy(bytesReceived, size, tempBytes, 0, bytesReceived.Length - size);
-                                    receivedMessage.Append(chars, 0, decoder.GetChars(tempBytes, 0, received - size, chars, 0));
+                                    receivedMessage.Append(chars, 0, decoder.GetChars(bytesReceived, size, received - size, chars, 0));
 
                                 }
                                 else
@@ -359,7 +354,6 @@ namespace PARISClient
             Byte[] bytesReceived = new Byte[1024];
 
             Byte[] bytesMessageSize = new Byte[size];
-            Byte[] bytesMessageToSend = messageToSend;
 
             Byte[] allBytesToSend = new Byte[size + messageToSend.Length];
 
@@ -367,10 +361,10 @@ namespace PARISClient
 
             Byte[] buffer = new Byte[4 * bytesReceived.Length];
 
-            bytesMessageSize = BitConverter.GetBytes(bytesMessageToSend.Length);
+            bytesMessageSize = BitConverter.GetBytes(messageToSend.Length);
 
             System.Buffer.BlockCopy(bytesMessageSize, 0, allBytesToSend, 0, size);
-            System.Buffer.BlockCopy(bytesMessageToSend, 0, allBytesToSend, size, bytesMessageToSend.Length);
+            System.Buffer.BlockCopy(messageToSend, 0, allBytesToSend, size, messageToSend.Length);
 
             using (Socket clientSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
             {
@@ -404,7 +398,7 @@ namespace PARISClient
                             if ((received >= size) && (packetLengthToProcess == 0))
                             {
 
-                                packetLengthToProcess = BitConverter.ToInt32( buffer.Take(4).ToArray(),0);
+                                packetLengthToProcess = BitConverter.ToInt32(buffer, 0);
 
                                 receivedMessage = new Byte[packetLengthToProcess + size];
 
