@@ -301,12 +301,12 @@ namespace PARISClient
                 {
                     try
                     {
-                        clientSocket.Send(allBytesToSend, allBytesToSend.Length, 0);
+                        clientSocket.Send(allBytesToSend, allBytesToSend.Length, SocketFlags.None);
 
                         do
                         {
                             int start = packetLengthToProcess == 0 ? received : 0;
-                            recv = clientSocket.Receive(bytesReceived, start, bytesReceived.Length - start, 0);
+                            recv = clientSocket.Receive(bytesReceived, start, bytesReceived.Length - start, SocketFlags.None);
                             if (recv == 0) return "ERROR";
                             received += recv;
                             if (received >= size)
@@ -387,11 +387,11 @@ namespace PARISClient
                 {
                     try
                     {
-                        clientSocket.Send(allBytesToSend, allBytesToSend.Length, 0);
+                        clientSocket.Send(allBytesToSend, allBytesToSend.Length, SocketFlags.None);
 
                         do
                         {
-                            received += recv = clientSocket.Receive(bytesReceived, bytesReceived.Length, 0);
+                            received += recv = clientSocket.Receive(bytesReceived, bytesReceived.Length, SocketFlags.None);
                             if (recv == 0) return null;
                             System.Buffer.BlockCopy(bytesReceived, 0, receivedMessage == null ? buffer : receivedMessage, received - recv, recv);
 
@@ -408,7 +408,7 @@ namespace PARISClient
                         } while (received < (packetLengthToProcess + size));
 
                         clientSocket.Disconnect(false);
-                        return receivedMessage.Skip(4).ToArray();
+                        return receivedMessage.Skip(size).ToArray();
                     }
                     catch (System.Net.Sockets.SocketException sockExcep)
                     {
