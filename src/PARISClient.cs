@@ -289,7 +289,7 @@ namespace PARISClient
                 {
                     clientSocket.Connect(_endPoint);
                 }
-                catch (SocketException sockExcep)
+                catch (SocketException)
                 {
                     return "ERROR";
                 }
@@ -329,7 +329,7 @@ namespace PARISClient
                         clientSocket.Disconnect(false);
                         return receivedMessage.ToString();
                     }
-                    catch (System.Net.Sockets.SocketException sockExcep)
+                    catch (SocketException)
                     {
                         return "ERROR";
                     }
@@ -375,7 +375,7 @@ namespace PARISClient
                 {
                     clientSocket.Connect(_endPoint);
                 }
-                catch (SocketException sockExcep)
+                catch (SocketException)
                 {
                     return null;
                 }
@@ -410,7 +410,7 @@ namespace PARISClient
                         clientSocket.Disconnect(false);
                         return receivedMessage.Skip(size).ToArray();
                     }
-                    catch (System.Net.Sockets.SocketException sockExcep)
+                    catch (SocketException)
                     {
                         return null;
                     }
