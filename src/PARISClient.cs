@@ -215,9 +215,6 @@ namespace PARISClient
             return PARISMessage.Utility.DeserializeObjectFromBinary<List<IEntityBase>>(incoming.ReturnValueBinary);
         }
 
-
-
-
         PARISMessage.PARISMessage ExecuteCommandBase(String Command, String Parameter1, byte[] Parameter2 = null)
         {
             PARISMessage.PARISMessage messageToSend = new PARISMessage.PARISMessage()
@@ -263,15 +260,8 @@ namespace PARISClient
             Decoder decoder = Encoding.UTF8.GetDecoder();
             Char[] chars = new Char[Encoding.UTF8.GetMaxCharCount(bytesReceived.Length)];
 
-
-
-
             Byte[] allBytesToSend = new Byte[size + Encoding.UTF8.GetByteCount(messageToSend)];
             byte[] bytesMessageToSend = Encoding.UTF8.GetBytes(messageToSend);
-
-
-
-
 
             bytesMessageSize = BitConverter.GetBytes(bytesMessageToSend.Length);
 
@@ -342,8 +332,6 @@ namespace PARISClient
 
             }
         }
-
-
 
         public byte[] SendDataBinary(byte[] messageToSend)
         {
